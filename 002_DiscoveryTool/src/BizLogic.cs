@@ -1,6 +1,7 @@
 namespace DiscoveryTool
 {
     using DiscoveryTool.DataAccess;
+    using MeData = DiscoveryTool.DataAccess.MeData;
     using System;
 
    /// <summary>

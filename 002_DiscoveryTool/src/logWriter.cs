@@ -4,6 +4,7 @@ namespace DiscoveryTool
     using System.IO;
     using System.Security.Principal;
     using DiscoveryTool.DataAccess;
+    using MeData = DiscoveryTool.DataAccess.MeData;
 
     /// <summary>
     /// Appends plain-text lines to one file per run.

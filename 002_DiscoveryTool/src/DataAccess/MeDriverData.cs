@@ -18,6 +18,26 @@ namespace DiscoveryTool.DataAccess
             TXE,
             SPS
         };
+
+        /// <summary>
+        /// Codes that BizLogic writes to errorCode. HECI_UNAVAILABLE and DEVICE_NOT_FOUND_ERROR are
+        /// the 10 and 11 that the constructor sets; none is 0, which means no error.
+        /// </summary>
+        public enum ScanStructureReturnCode
+        {
+            SCAN_RESULT_NOT_VULNERABLE = 1,
+            SCAN_RESULT_VULNERABLE_PATCHED = 2,
+            SCAN_RESULT_VULNERABLE_NOT_PATCHED = 3,
+            SCAN_RESULT_NOT_SUPPORTED = 4,
+            HECI_UNAVAILABLE = 10,
+            DEVICE_NOT_FOUND_ERROR = 11,
+            ME_SEC_RESPONSE_ERROR = 12
+        }
+
+        public enum DRIVER_STATUS_ERROR_CODE
+        {
+            SUCCESS = 0
+        }
         
         /// <summary>
         /// Short name used in the report; None and unmapped values give "UNKNOWN".
@@ -100,7 +120,7 @@ namespace DiscoveryTool.DataAccess
                     {
                         heci = new HeciWrapper(deviceString);
                         Messages.WriteDebugLine(string.Format("{0} status: {1}", deviceString, heci.GetStatus()));
-                        if (heci.GetStatus() == HeciStatus.Success)
+                        if (heci.GetStatus() == HeciStatus.Connected)
                         {
                             FwVersions = heci.GetVersions();
                             if (FwVersions != null)
@@ -112,7 +132,7 @@ namespace DiscoveryTool.DataAccess
 
                     // After the loop, heci holds the last interface tried, so its status decides
                     // the error path.
-                    if (heci == null || FwVersions == null || heci.GetStatus() != HeciStatus.Success)
+                    if (heci == null || FwVersions == null || heci.GetStatus() != HeciStatus.Connected)
                     {
                             // Without a driver, the SPS native helper is the only remaining
                             // source.

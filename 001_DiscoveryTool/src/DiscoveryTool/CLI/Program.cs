@@ -6,7 +6,7 @@ using System.Reflection;
 using CommandLine;
 using CommandLine.Text;
 using DiscoveryTool.DataAccess;
-using VproData;
+using static DiscoveryTool.VproData;
 
 namespace DiscoveryTool.CLI
 {
@@ -69,7 +69,7 @@ namespace DiscoveryTool.CLI
             logger.log_system_info(OsData.ComputerName, OsData.ComputerManufacturer, OsData.ComputerModel, OsData.CpuBrandstring, OsData.OsVersion);
             // Firmware details are logged only when the driver call succeeded; otherwise
             // FwVersions may be unset.
-            if (MeDriver.errorCode == (int)MeDriver.DRIVER_STATUS_ERROR_CODE.SUCCESS)
+            if (MeDriver.errorCode == (int)MeDriverData.DRIVER_STATUS_ERROR_CODE.SUCCESS)
             {
                 logger.log_me_info(MeDriver.FwPlatformType, MeDriver.FwVersions);
             }
@@ -113,7 +113,7 @@ namespace DiscoveryTool.CLI
             Console.WriteLine("Application Version: " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
             // With no platform type, the report still prints below the error, with the engine
             // family for NONE and versions shown as "Unknown".
-            if (MeDriver.FwPlatformType == MeDriverData.PlatformType.NONE)
+            if (MeDriver.FwPlatformType == MeDriverData.PlatformType.None)
             {
                 Console.WriteLine();
                 Console.Write("Error: Unable to determine platform type.");
@@ -153,11 +153,11 @@ namespace DiscoveryTool.CLI
             // full name.
             switch (BizLogic.currentRisk)
             {
-                case BizLogic.risks.RISK_DETECTED_INTEL_ME_NO_SUPPORT:
+                case BizLogic.risks.NOT_SUPPORTED:
                     Console.WriteLine("Explanation:");
                     Console.WriteLine("Firmware versions of Intel(R) ME 3.x thru 10.x, Intel(R) TXE 1.x thru 2.x and Intel(R) Server Platform Services 1.x thru 2.x are no longer supported, thus were not assessed for the vulnerabilities/CVEs listed in these Security Advisories. There is no new release planned for these versions.");
                     break;
-                case BizLogic.risks.RISK_DETECTED_VULNERABLE_INTEL_HW:
+                case BizLogic.risks.DISCOVERY_VULNERABLE_NOT_PATCHED:
                     Console.WriteLine("Explanation:");
                     Console.WriteLine(String.Format("The detected version of the {0} firmware has a vulnerability listed in one or more of the public Security Advisories.\r\nContact your system manufacturer for support and remediation of this system.", MeDriverData.getFamilyName(MeDriver.FwPlatformType)));
                     break;
