@@ -17,12 +17,17 @@ namespace System.Management
         /// Reads the repository anew on each call; throws when none is set or it can't be read,
         /// as WMI does when it can't be reached.
         /// </summary>
-        public static IEnumerable<ManagementObject> Instances(string className)
+        public static XDocument Load()
         {
             string path = Environment.GetEnvironmentVariable("WMI_REPOSITORY");
             if (path == null)
                 throw new InvalidOperationException("WMI is not available: WMI_REPOSITORY is not set.");
-            return XDocument.Load(path).Root.Elements()
+            return XDocument.Load(path);
+        }
+
+        public static IEnumerable<ManagementObject> Instances(string className)
+        {
+            return Load().Root.Elements()
                 .Where(element => string.Equals(element.Name.LocalName, className, StringComparison.OrdinalIgnoreCase))
                 .Select(element => new ManagementObject(element))
                 .ToList();
@@ -39,7 +44,7 @@ namespace System.Management
 
         public void Connect()
         {
-            Repository.Instances(string.Empty);
+            Repository.Load();
             IsConnected = true;
         }
     }
