@@ -52,6 +52,15 @@ namespace DiscoveryTool.Tests
         }
 
         [Fact]
+        public void AnOutputFolderOtherThanTheDefaultKeepsItsFullPath()
+        {
+            var options = new Options { FilePath = @"..\out" };
+            // The folder check after it stops the run on this machine.
+            Record.Exception(() => typeof(Program).GetMethod("RunOptions", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { options }));
+            Assert.Equal(Path.GetFullPath(@"..\out"), options.FilePath);
+        }
+
+        [Fact]
         public void TheSignatureCheckRefusesTheFirstUnsignedLibrary()
         {
             var refused = Assert.Throws<FileExtractor.CertSignException>(() => FileExtractor.Authenticate());

@@ -20,9 +20,9 @@ namespace DiscoveryTool.CLI
 
         private static void RunOptions(Options myOptions)
         {
-            // Any path containing ".\" is treated as the default, including something like
-            // "logs\.\out", which then resolves to the current directory instead.
-            if (myOptions.FilePath.Contains(@".\"))
+            // Only the default ".\" is replaced by the current directory; any other path, such as
+            // "..\out" or "logs\.\out", resolves to its own full path.
+            if (myOptions.FilePath == @".\")
                 myOptions.FilePath = Directory.GetCurrentDirectory();
             else
             {
