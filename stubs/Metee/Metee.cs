@@ -18,7 +18,7 @@ namespace Intel.Security
 
         private const uint GroupIdGen = 0xFF;
         private const uint CommandGetFwVersion = 2;
-        private const int IsResponseBit = 9;
+        private const int IsResponseBit = 15;
         private const int BlockSize = 8;
 
         private byte[] request;

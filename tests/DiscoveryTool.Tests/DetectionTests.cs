@@ -32,7 +32,7 @@ namespace DiscoveryTool.Tests
         [Fact]
         public void AClientReplyOf28BytesGivesTheOperationalVersion()
         {
-            Versions versions = new MkhiHeci().ParseGetVersionResponse(Reply(0x02FF, "11.0.8.50.3468", "11.0.8.1.1", "11.0.8.1.1"));
+            Versions versions = new MkhiHeci().ParseGetVersionResponse(Reply(0x82FF, "11.0.8.50.3468", "11.0.8.1.1", "11.0.8.1.1"));
             Assert.Equal(new Version(11, 8, 50, 3468), versions.OperationalFwVersion);
             Assert.Null(versions.RecoveryFwVersion);
             Assert.False(versions.IsSps);
@@ -49,10 +49,10 @@ namespace DiscoveryTool.Tests
         }
 
         [Theory]
-        [InlineData(0x02FE, 2)]
-        [InlineData(0x03FF, 2)]
-        [InlineData(0x02FF, 1)]
-        [InlineData(0x02FF, 4)]
+        [InlineData(0x82FE, 2)]
+        [InlineData(0x83FF, 2)]
+        [InlineData(0x82FF, 1)]
+        [InlineData(0x82FF, 4)]
         public void AReplyOfAnotherLengthOrHeaderIsRefused(uint header, int blocks)
         {
             Assert.Null(new MkhiHeci().ParseGetVersionResponse(Reply(header, Enumerable.Repeat("4.10.1.4.339", blocks).ToArray())));

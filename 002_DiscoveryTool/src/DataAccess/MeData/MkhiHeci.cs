@@ -66,11 +66,10 @@ namespace DiscoveryTool.DataAccess.MeData
             const int COMMAND_LOCATION = 8;
 
             /// <summary>
-            /// The response flag at bit 9 overlaps the command field, so a command value with bit 1
-            /// set also reads back as a response.
+            /// The response flag is bit 15, right after the command field.
             /// </summary>
             const uint IS_RESPONSE_MASK = 0x01;
-            const int IS_RESPONSE_LOCATION = 9;
+            const int IS_RESPONSE_LOCATION = 15;
 
             /// <summary>
             /// Result occupies bits 17-24, overlapping the top of nothing else but starting right
