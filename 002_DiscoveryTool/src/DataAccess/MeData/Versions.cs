@@ -44,12 +44,12 @@ namespace DiscoveryTool.DataAccess.MeData
             IsSps = versionBlock.MajorLo != 0;
         }
 
-        public void SetRecovery(Version version)
+        public void SetRecovery(Version version, bool sps)
         {
             RecoveryFwVersion = version;
             RecoveryFwVersionBlock = new MkhiHeci.FW_VERSION_BLOCK();
-            // Here the variant is inferred from the version's Major instead of MajorLo.
-            IsSps = version.Major != 0;
+            // A Version holds no MajorLo, so the caller says whether the engine is SPS.
+            IsSps = sps;
         }
 
         /// <summary>
