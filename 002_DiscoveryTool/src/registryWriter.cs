@@ -22,20 +22,25 @@ namespace DiscoveryTool
                 // means a missing key is not an error.
                 Registry.LocalMachine.DeleteSubKeyTree(path, false);
 
-                RegistryKey key = Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree);
-
-                if (key != null)
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
-                    //Writing data to registry
-                    WriteBaseInfoToRegistry(key);
-                    WriteHwInfoToRegistry(key.CreateSubKey("Hardware Inventory", RegistryKeyPermissionCheck.ReadWriteSubTree));
-                    // When no versions were read, null is passed and the Unknown and zero defaults
-                    // are written instead.
-                    WriteMeInfoToRegistry(key.CreateSubKey("ME Firmware Information", RegistryKeyPermissionCheck.ReadWriteSubTree), 
+                    if (key != null)
+                    {
+                        //Writing data to registry
+                        WriteBaseInfoToRegistry(key);
+                        using (RegistryKey hardware = key.CreateSubKey("Hardware Inventory", RegistryKeyPermissionCheck.ReadWriteSubTree))
+                            WriteHwInfoToRegistry(hardware);
+                        // When no versions were read, null is passed and the Unknown and zero defaults
+                        // are written instead.
+                        using (RegistryKey firmware = key.CreateSubKey("ME Firmware Information", RegistryKeyPermissionCheck.ReadWriteSubTree))
+                            WriteMeInfoToRegistry(firmware, 
                                                             VproData.MeDriver.FwVersions != null ? VproData.MeDriver.FwVersions.OperationalFwVersion : null);
-                    WriteMeInfoToRegistry(key.CreateSubKey("ME Firmware Recovery Information", RegistryKeyPermissionCheck.ReadWriteSubTree), 
+                        using (RegistryKey recovery = key.CreateSubKey("ME Firmware Recovery Information", RegistryKeyPermissionCheck.ReadWriteSubTree))
+                            WriteMeInfoToRegistry(recovery, 
                                                             VproData.MeDriver.FwVersions != null ? VproData.MeDriver.FwVersions.RecoveryFwVersion : null);
-                    WriteStatusToRegistry(key.CreateSubKey("System Status", RegistryKeyPermissionCheck.ReadWriteSubTree));
+                        using (RegistryKey status = key.CreateSubKey("System Status", RegistryKeyPermissionCheck.ReadWriteSubTree))
+                            WriteStatusToRegistry(status);
+                    }
                 }
             }
             catch (Exception e)

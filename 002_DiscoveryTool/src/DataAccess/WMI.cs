@@ -28,37 +28,42 @@ namespace DiscoveryTool.DataAccess
         {
             // Queries the driver's WMI class; an empty result or any exception yields null so the
             // caller can try other sources.
-            ManagementObjectSearcher objSearcher = new ManagementObjectSearcher("root\\WMI", "SELECT * FROM TeeDriverMeVersionWmiInfo");
-            try
+            using (ManagementObjectSearcher objSearcher = new ManagementObjectSearcher("root\\WMI", "SELECT * FROM TeeDriverMeVersionWmiInfo"))
             {
-                foreach (ManagementObject mnObj in objSearcher.Get())
+                try
                 {
-                    Versions versions = new Versions();
-
-                    ManagementBaseObject[] verBlocks = (ManagementBaseObject[])mnObj["FWVer"];
-
-                    // The first entry is the operational version; the SPS check depends on it, so
-                    // it must be set before the recovery read.
-                    versions.SetOperational(ExtractVer(verBlocks[0]));
-
-                    if (versions.IsSps)
+                    using (ManagementObjectCollection results = objSearcher.Get())
                     {
-                        // A second entry is read only for SPS firmware; it throws if absent, which
-                        // the catch turns into null.
-                        versions.SetRecovery(ExtractVer(verBlocks[1]));
+                        foreach (ManagementObject mnObj in results)
+                        {
+                            Versions versions = new Versions();
+
+                            ManagementBaseObject[] verBlocks = (ManagementBaseObject[])mnObj["FWVer"];
+
+                            // The first entry is the operational version; the SPS check depends on it, so
+                            // it must be set before the recovery read.
+                            versions.SetOperational(ExtractVer(verBlocks[0]));
+
+                            if (versions.IsSps)
+                            {
+                                // A second entry is read only for SPS firmware; it throws if absent, which
+                                // the catch turns into null.
+                                versions.SetRecovery(ExtractVer(verBlocks[1]));
+                            }
+
+                            Messages.WriteDebugLine("WMI_GetVersion got version");
+
+                            // Only the first instance is used.
+                            return versions;
+                        }
                     }
-
-                    Messages.WriteDebugLine("WMI_GetVersion got version");
-
-                    // Only the first instance is used.
-                    return versions;
                 }
-            }
-            catch (Exception e)
-            {
-                Messages.WriteDebugLine("WMI_GetVersion got exception " + e.ToString());
+                catch (Exception e)
+                {
+                    Messages.WriteDebugLine("WMI_GetVersion got exception " + e.ToString());
 
-                return null;
+                    return null;
+                }
             }
 
             return null;
