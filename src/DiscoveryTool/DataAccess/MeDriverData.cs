@@ -140,7 +140,7 @@ namespace DiscoveryTool.DataAccess
                             {
                                 Messages.WriteDebugLine("IsSps?");
                                 DriverAvailable = false;
-                                errorCode = 10;
+                                errorCode = (int)ScanStructureReturnCode.HECI_UNAVAILABLE;
                                 SPSInfo sps = new SPSInfo();
                                 if (sps.Read())
                                 {
@@ -148,13 +148,13 @@ namespace DiscoveryTool.DataAccess
                                     if (FwVersions.IsSps)
                                     {
                                         FwPlatformType = PlatformType.SPS;
-                                        errorCode = 0;
+                                        errorCode = (int)DRIVER_STATUS_ERROR_CODE.SUCCESS;
                                     }
                                 }
                             }
                             else
                             {
-                                errorCode = 11;
+                                errorCode = (int)ScanStructureReturnCode.DEVICE_NOT_FOUND_ERROR;
                             }
 
                             // Returns early, so the family detection below never runs on this
