@@ -100,8 +100,6 @@ namespace DiscoveryTool.CLI
 
         static void Main(string[] args)
         {
-            var options = new Options();
-
             Parser.Default.ParseArguments<Options>(args)
                 .WithParsed(RunOptions)
                 .WithNotParsed(HandleParseError);

@@ -144,9 +144,7 @@ namespace DiscoveryTool.DataAccess
             // OSVersion can report a lower version than the real one when the application manifest
             // does not declare newer systems; any major version 6.2 or higher picks the "win10"
             // package.
-            var o = System.Environment.OSVersion;
-
-            Version winVersion = o.Version;
+            Version winVersion = System.Environment.OSVersion.Version;
 
             Messages.WriteDebugLine(string.Format("Major OS Version: {0}, Minor OS Version: {1}", winVersion.Major, winVersion.Minor));
 
