@@ -51,13 +51,13 @@ namespace DiscoveryTool
 
 
                 //File save
-                string testPath = path + @"\CSME-Version-Detection-Tool-" + OsData.ComputerName + "-" + date.ToString("yyyy-MM-dd-HH-mm-ss") + ".xml";
+                string fileName = path + @"\CSME-Version-Detection-Tool-" + OsData.ComputerName + "-" + date.ToString("yyyy-MM-dd-HH-mm-ss") + ".xml";
                 // The report is fully built before this check, so a missing folder only skips the
                 // save and prints a message; nothing is written.
                 if (Directory.Exists(path))
                 {
-                    Console.WriteLine("Saving results in: " + testPath);
-                    doc.Save(testPath);
+                    Console.WriteLine("Saving results in: " + fileName);
+                    doc.Save(fileName);
                 }
                 else
                 {
